@@ -188,7 +188,7 @@ namespace LorroNo
             Resize += (s, e) =>
             {
                 // Buttons are 44×32 at 96 DPI. At 144 DPI they become 66×48.
-                float scale = DeviceDpi / 96f; int width = (int)(44 * scale), height = (int)(32 * scale);
+                float scale; using (var g = CreateGraphics()) scale = g.DpiY / 96f; int width = (int)(44 * scale), height = (int)(32 * scale);
                 close.Bounds = new System.Drawing.Rectangle(ClientSize.Width - width - 4, 4, width, height);
                 minimize.Bounds = new System.Drawing.Rectangle(ClientSize.Width - width * 2 - 4, 4, width, height);
                 Invalidate();
