@@ -134,9 +134,10 @@ namespace Microsoft.Web.WebView2.Core
             return Task.FromResult(scripts.Count.ToString());
         }
 
-        public Task<string> ExecuteScriptAsync(string javaScript)
+        public async Task<string> ExecuteScriptAsync(string javaScript)
         {
-            return Task.FromResult("null");
+            await Task.Yield(); // WebView2 answers later, never within the call.
+            return "null";
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson)
