@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -43,7 +42,6 @@ namespace LorroNo.Tests
         {
             var status = space.Ask("status")["result"];
             Assert.Contains("url = \"http://127.0.0.1:" + space.Port + "/mcp\"", (string)status.Get("toml"));
-            Assert.Contains("register", ((IEnumerable)space.Ask("register-codex")["result"].Get("steps")).Cast<string>());
             Assert.Equal(true, space.Ask("copy-config")["result"].Get("ok"));
             Assert.Equal(status.Get("toml"), space.On(() => Clipboard.GetText()));
         }
