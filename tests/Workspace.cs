@@ -22,7 +22,7 @@ namespace LorroNo.Tests
     /// </summary>
     public sealed class Workspace : IDisposable
     {
-        public static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Root = Path.GetDirectoryName(typeof(Workspace).Assembly.Location);
         static readonly StringWriter replies = new StringWriter();
         static readonly Control ui = UiThread();
         static int lastId;
@@ -70,7 +70,12 @@ namespace LorroNo.Tests
             while (!condition()) { Assert.True(DateTime.Now < end, "timed out"); Thread.Sleep(50); }
         }
 
-        public T On<T>(Func<T> action) { return (T)ui.Invoke(action); }
+        public T On<T>(Func<T> action)
+        {
+            var call = ui.BeginInvoke(action);
+            Assert.True(call.AsyncWaitHandle.WaitOne(20000), "UI thread blocked");
+            return (T)ui.EndInvoke(call);
+        }
 
         public void Type(params string[] lines) { On(() => { foreach (string line in lines) Web.CoreWebView2.Enter(line); return 0; }); }
 
