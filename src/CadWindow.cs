@@ -16,7 +16,7 @@ using Microsoft.Web.WebView2.WinForms;
 namespace LorroNo {
 sealed class CadWindow : Form {
  readonly string root,data,pipeName; NamedPipeServerStream listeningPipe; readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=28000000}; readonly WebView2 web=new WebView2();
- string cadUrl; bool ownsRuntime,closing,shutdownPending,full=true; Rectangle normal; FormBorderStyle normalBorder=FormBorderStyle.Sizable; readonly StartupPanel startup=new StartupPanel(); readonly SemaphoreSlim setupGate=new SemaphoreSlim(1,1);
+ string cadUrl; Task<string> starting; bool ownsRuntime,closing,shutdownPending,full=true; Rectangle normal; FormBorderStyle normalBorder=FormBorderStyle.Sizable; readonly StartupPanel startup=new StartupPanel(); readonly SemaphoreSlim setupGate=new SemaphoreSlim(1,1);
  /// <summary>
  /// normal is the centred 1280x850 area, clamped to the working area. Leaving fullscreen restores
  /// this, because the window starts in fullscreen.
@@ -29,7 +29,7 @@ sealed class CadWindow : Form {
  /// message is read until the client disconnects. After an error the loop waits 200 ms and opens
  /// the pipe again, unless the form is closing or disposed.
  /// </summary>
- async void ListenForCommands(){while(!IsDisposed&&!closing){try{var security=new PipeSecurity();security.AddAccessRule(new PipeAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User,PipeAccessRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));using(var pipe=new NamedPipeServerStream(pipeName,PipeDirection.In,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,1024,1024,security)){listeningPipe=pipe;await pipe.WaitForConnectionAsync();string command;using(var reader=new StreamReader(pipe)){command=await reader.ReadToEndAsync();}if(IsDisposed)return;if(command=="close"){Close();return;}else if(command=="activate"){if(WindowState==FormWindowState.Minimized)WindowState=FormWindowState.Normal;Activate();}}}catch{if(IsDisposed||closing)return;}
+ async void ListenForCommands(){while(!IsDisposed&&!closing){try{var security=new PipeSecurity();security.AddAccessRule(new PipeAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User,PipeAccessRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));using(var pipe=new NamedPipeServerStream(pipeName,PipeDirection.In,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,1024,1024,security)){listeningPipe=pipe;await pipe.WaitForConnectionAsync();string command;using(var reader=new StreamReader(pipe)){command=await reader.ReadToEndAsync();}if(IsDisposed)return;if(command=="close")Close();else if(command=="activate"){if(WindowState==FormWindowState.Minimized)WindowState=FormWindowState.Normal;Activate();}}}catch{if(IsDisposed||closing)return;}
   await Task.Delay(200);}}
  /// <summary>
  /// Both output streams are read while the process runs, so a full pipe buffer cannot block the
@@ -49,7 +49,7 @@ sealed class CadWindow : Form {
   // If run.json is missing or unreadable, or the status probe fails within one second, the
   // existing server is treated as not running.
   bool alreadyRunning=false;try{var run=json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(File.ReadAllText(Path.Combine(data,"run.json")));using(var probe=new HttpClient()){probe.Timeout=TimeSpan.FromSeconds(1);alreadyRunning=(await probe.GetAsync(new Uri(new Uri((string)run["url"]),"/__cad_runtime/status"))).IsSuccessStatusCode;}}catch{}
-  string httpPort=Environment.GetEnvironmentVariable("LORRONO_DESKTOP_HTTP_PORT"),bridgePort=Environment.GetEnvironmentVariable("LORRONO_DESKTOP_BRIDGE_PORT");cadUrl=await Run(Path.Combine(root,"scripts","cad-runtime.mjs"),"start","--data-dir",data,"--port",httpPort==null?"56310":httpPort,"--bridge-port",bridgePort==null?"56311":bridgePort);Uri cadAddress;if(!Uri.TryCreate(cadUrl,UriKind.Absolute,out cadAddress)||cadAddress.Host!="127.0.0.1"||cadAddress.Scheme!="http"||cadAddress.AbsolutePath!="/cad/")throw new Exception("Die lokale CAD-Adresse ist ungültig.");ownsRuntime=!alreadyRunning;web.CoreWebView2.Navigate(cadUrl);
+  string httpPort=Environment.GetEnvironmentVariable("LORRONO_DESKTOP_HTTP_PORT"),bridgePort=Environment.GetEnvironmentVariable("LORRONO_DESKTOP_BRIDGE_PORT");cadUrl=await(starting=Run(Path.Combine(root,"scripts","cad-runtime.mjs"),"start","--data-dir",data,"--port",httpPort==null?"56310":httpPort,"--bridge-port",bridgePort==null?"56311":bridgePort));Uri cadAddress;if(!Uri.TryCreate(cadUrl,UriKind.Absolute,out cadAddress)||cadAddress.Host!="127.0.0.1"||cadAddress.Scheme!="http"||cadAddress.AbsolutePath!="/cad/")throw new Exception("Die lokale CAD-Adresse ist ungültig.");ownsRuntime=!alreadyRunning;web.CoreWebView2.Navigate(cadUrl);
  } catch(Exception ex){string message=ex.Message;if(message.IndexOf("WebView2",StringComparison.OrdinalIgnoreCase)>=0)message="Die Microsoft WebView2 Runtime wird benötigt. Installiere sie über Microsoft und starte LORRONO erneut.\n\n"+message;MessageBox.Show(this,message,"LORRONO starten",MessageBoxButtons.OK,MessageBoxIcon.Error);Close();}}
  bool SameOrigin(string source){Uri a,b;return Uri.TryCreate(cadUrl,UriKind.Absolute,out a)&&Uri.TryCreate(source,UriKind.Absolute,out b)&&a.GetLeftPart(UriPartial.Authority)==b.GetLeftPart(UriPartial.Authority);}
  /// <summary>
@@ -90,11 +90,12 @@ sealed class CadWindow : Form {
  void ToggleFullscreen(){if(full){FormBorderStyle=normalBorder;WindowState=FormWindowState.Normal;Bounds=normal;full=false;}else{normal=Bounds;normalBorder=FormBorderStyle;WindowState=FormWindowState.Normal;FormBorderStyle=FormBorderStyle.None;Bounds=Screen.FromControl(this).Bounds;full=true;}}
  /// <summary>
  /// The first close request is always cancelled so the busy check and the server stop can be
- /// awaited. Close() then runs again with closing set and goes through. shutdownPending drops
+ /// awaited. A server start still in progress is awaited first, so that a server it starts is
+ /// stopped as well. Close() then runs again with closing set and goes through. shutdownPending drops
  /// repeated requests while a shutdown is in progress. A "no" answer or a failure resets the state
  /// so the user can try to close again. Enabled is set back before the last Close(), which Mono ignores on a
  /// disabled form.
  /// </summary>
- async void OnClosing(object sender,FormClosingEventArgs e){if(closing)return;e.Cancel=true;if(shutdownPending)return;shutdownPending=true;try{if(web.CoreWebView2!=null&&await web.CoreWebView2.ExecuteScriptAsync("Boolean(window.__LORRONO_DESKTOP_BUSY__ || window.__LORRONO_DESKTOP_AGENT_BUSY__)")=="true"&&MessageBox.Show(this,"Es läuft noch ein Auftrag. LORRONO trotzdem schließen?","LORRONO",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes){shutdownPending=false;return;}Enabled=false;if(ownsRuntime){await Run(Path.Combine(root,"scripts","cad-runtime.mjs"),"stop","--data-dir",data);ownsRuntime=false;}closing=true;Enabled=true;Close();}catch(Exception ex){shutdownPending=false;Enabled=true;MessageBox.Show(this,ex.Message,"LORRONO schließen",MessageBoxButtons.OK,MessageBoxIcon.Error);}}
+ async void OnClosing(object sender,FormClosingEventArgs e){if(closing)return;e.Cancel=true;if(shutdownPending)return;shutdownPending=true;try{if(web.CoreWebView2!=null&&await web.CoreWebView2.ExecuteScriptAsync("Boolean(window.__LORRONO_DESKTOP_BUSY__ || window.__LORRONO_DESKTOP_AGENT_BUSY__)")=="true"&&MessageBox.Show(this,"Es läuft noch ein Auftrag. LORRONO trotzdem schließen?","LORRONO",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes){shutdownPending=false;return;}Enabled=false;if(starting!=null)await Task.WhenAny(starting);if(ownsRuntime){await Run(Path.Combine(root,"scripts","cad-runtime.mjs"),"stop","--data-dir",data);ownsRuntime=false;}closing=true;Enabled=true;Close();}catch(Exception ex){shutdownPending=false;Enabled=true;MessageBox.Show(this,ex.Message,"LORRONO schließen",MessageBoxButtons.OK,MessageBoxIcon.Error);}}
 }
 }

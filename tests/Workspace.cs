@@ -44,7 +44,7 @@ namespace LorroNo.Tests
 
         public Workspace() : this(NewFolder(), FreePort()) { }
 
-        internal Workspace(string data, int port)
+        internal Workspace(string data, int port, bool loaded = true)
         {
             Data = data; Port = port;
             Environment.SetEnvironmentVariable("LORRONO_DESKTOP_HTTP_PORT", port.ToString());
@@ -53,7 +53,7 @@ namespace LorroNo.Tests
             Web = Window.Controls.OfType<WebView2>().Single();
             Window.FormClosed += (s, e) => closed.Set();
             On(() => { Window.Show(); return 0; });
-            Until(() => Web.Source != null);
+            if (loaded) Until(() => Web.Source != null);
         }
 
         public static string NewFolder() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lorrono-" + Guid.NewGuid().ToString("N"))).FullName; }

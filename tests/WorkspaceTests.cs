@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -104,6 +106,25 @@ namespace LorroNo.Tests
             Assert.True(space.Closed(20000));
             Assert.False(File.Exists(Path.Combine(space.Data, "run.json")));
             Assert.False(Workspace.Answers(space.Port));
+        }
+
+        [Fact]
+        public void ClosingDuringTheRuntimeStartStopsTheRuntimeItStarts()
+        {
+            string data = Workspace.NewFolder(), run = Path.Combine(data, "run.json"); int port = Workspace.FreePort();
+            var silent = new TcpListener(IPAddress.Loopback, 0); silent.Start();
+            File.WriteAllText(run, "{\"url\":\"http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/cad/\"}");
+            try
+            {
+                var space = new Workspace(data, port, false);
+                // The window's status probe, then the start's: the start waits a second on this runtime that never answers.
+                Workspace.Until(silent.Pending); var window = silent.AcceptTcpClient(); Workspace.Until(silent.Pending); var start = silent.AcceptTcpClient();
+                space.On(() => { space.Window.Close(); return 0; });
+                Assert.True(space.Closed(20000));
+                Assert.False(File.Exists(run));
+                Assert.False(Workspace.Answers(port));
+            }
+            finally { silent.Stop(); Workspace.Runtime("stop", "--data-dir", data); }
         }
 
         [Fact]
