@@ -38,7 +38,7 @@ namespace LorroNo.Tests
         {
             Control control = null; var ready = new ManualResetEventSlim();
             var thread = new Thread(() => { control = new Control(); control.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.Wait();
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); Assert.True(ready.Wait(20000), "UI thread did not start");
             return control;
         }
 
