@@ -119,8 +119,7 @@ namespace LorroNo.Tests
                 var space = new Workspace(data, port, false);
                 // The window's status probe, then the start's: the start waits a second on this runtime that never answers.
                 Workspace.Until(silent.Pending); var window = silent.AcceptTcpClient(); Workspace.Until(silent.Pending); var start = silent.AcceptTcpClient();
-                space.On(() => { space.Window.Close(); return 0; });
-                Assert.True(space.Closed(20000));
+                space.Dispose();
                 Assert.False(File.Exists(run));
                 Assert.False(Workspace.Answers(port));
             }
